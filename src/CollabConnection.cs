@@ -271,7 +271,7 @@ namespace CollabPrototype
             // After all five retry delays (0, 2, 5, 10 and 30 seconds, about 47 s of waiting)
             // Closed fires instead of Reconnected.
             _connection.Reconnecting += _ => { ConnectionState = "Reconnecting"; ConnectionStatusChanged?.Invoke("Reconnecting"); return Task.CompletedTask; };
-            _connection.Reconnected += _ =>
+            _connection.Reconnected += connectionId =>
             {
                 ConnectionState = "Connected";
                 if (CurrentProjectId != null)
