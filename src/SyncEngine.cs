@@ -497,7 +497,7 @@ namespace CollabPrototype
                 RhinoApp.WriteLine("    You are now synced in real-time.");
                 RhinoApp.WriteLine("");
                 RhinoApp.WriteLine("    (｡◕‿◕｡) Let's create something!");
-                RhinoApp.WriteLine("    Type CollabCameras to see other users' views.");
+                RhinoApp.WriteLine("    Type CollabPrototypeCameras to see other users' views.");
                 RhinoApp.WriteLine("");
                 RhinoApp.WriteLine("════════════════════════════════════════");
                 RhinoApp.WriteLine("");
