@@ -97,4 +97,48 @@ namespace CollabPrototype
         public string? Username { get; set; }
         public string? UserColor { get; set; }
     }
+
+    public class CameraData
+    {
+        public string Username { get; set; } = "";
+        public string UserColor { get; set; } = "";
+        public double PosX { get; set; }
+        public double PosY { get; set; }
+        public double PosZ { get; set; }
+        public double TargetX { get; set; }
+        public double TargetY { get; set; }
+        public double TargetZ { get; set; }
+    }
+
+    public class LoginResult
+    {
+        public string Token { get; set; } = "";
+        public string UserId { get; set; } = "";
+        public string Email { get; set; } = "";
+        public string Name { get; set; } = "";
+        public string Role { get; set; } = "";
+    }
+
+    public class ProjectInfo
+    {
+        public string Id { get; set; } = "";
+        public string Name { get; set; } = "";
+    }
+
+    public class ChatIncoming
+    {
+        public string? Id { get; set; }
+        public string? ClientId { get; set; }
+        public string Username { get; set; } = "";
+        public string Color { get; set; } = "";
+        public string Text { get; set; } = "";
+        public string? SentAt { get; set; }
+    }
+
+    public class ChatHistoryEntry
+    {
+        public string Username { get; set; } = "";
+        public string Color { get; set; } = "";
+        public string Text { get; set; } = "";
+    }
 }
