@@ -1219,7 +1219,9 @@ namespace CollabPrototype
                 }));
                 return;
             }
-            Task.Run(() => ApplyRemoteAdd(data));
+            // Parsed on the receiving thread, so adds, modifies and transforms reach the UI thread
+            // in the order they arrived.
+            ApplyRemoteAdd(data);
         }
 
         private void ApplyRemoteAdd(RhinoObjectData data)
@@ -1295,12 +1297,9 @@ namespace CollabPrototype
 
         private void OnRemoteObjectModified(RhinoObjectData data)
         {
-            Task.Run(() =>
-            {
-                var geometry = Rhino.Runtime.CommonObject.FromJSON(data.GeometryJson) as GeometryBase;
-                if (geometry == null) return;
-                RhinoApp.InvokeOnUiThread(new Action(() => ApplyRemoteModify(data, geometry)));
-            });
+            var geometry = Rhino.Runtime.CommonObject.FromJSON(data.GeometryJson) as GeometryBase;
+            if (geometry == null) return;
+            RhinoApp.InvokeOnUiThread(new Action(() => ApplyRemoteModify(data, geometry)));
         }
 
         /// <summary>

@@ -18,7 +18,7 @@ namespace CollabPrototype.Tests
             return geometry.ToJSON(null);
         }
 
-        static RhinoObjectData PointData(string id, double x, string layer = "Default") =>
+        internal static RhinoObjectData PointData(string id, double x, string layer = "Default") =>
             new RhinoObjectData { ObjectId = id, ObjectType = "Point", GeometryJson = Json(new Rhino.Geometry.Point(), new Point3d(x, 2, 3)), LayerName = layer };
 
         static Point3d[] Points(Guid id) => Doc.Objects.FindId(id).Geometry.Points.ToArray();

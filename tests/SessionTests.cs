@@ -38,15 +38,17 @@ namespace CollabPrototype.Tests
         {
             await JoinPeerAsync(Peer);
             var id = Guid.NewGuid();
-            await Peer.SendObjectAddedAsync(new RhinoObjectData { ObjectId = id.ToString(), ObjectType = "Point", GeometryJson = ObjectSyncTests.Json(new Rhino.Geometry.Point(), new Rhino.Geometry.Point3d(1, 1, 1)) });
+            await Peer.SendObjectAddedAsync(ObjectSyncTests.PointData(id.ToString(), 1));
+            await Peer.SendObjectModifiedAsync(ObjectSyncTests.PointData(id.ToString(), 4));
+            await Peer.SendTransformAsync(new TransformData { ObjectIds = new[] { id.ToString() }, Matrix = new double[] { 1, 0, 0, 1, 0, 1, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1 } });
             await Peer.SendChatMessageAsync("before you came", "c1");
             var history = new List<ChatHistoryEntry>();
             Me.ChatHistoryReceived += entries => history.AddRange(entries);
             var local = Run("Point 9,9,9");
 
             await JoinAsync();
-            Pump(() => Doc.Objects.FindId(id) != null);
-            Assert.Null(Doc.Objects.FindId(local));
+            Pump(() => Doc.Objects.FindId(id)?.Geometry.Points[0].X == 5);
+            Assert.Equal(id, Doc.Objects.Single().Id);
             Assert.Contains("Reconciliation: removed 1 orphaned object(s)", Output);
             Assert.Contains("Type CollabPrototypeCameras to see other users' views.", Output);
             Assert.Equal(("Bob", "before you came"), (history.Single().Username, history.Single().Text));
@@ -130,7 +132,7 @@ namespace CollabPrototype.Tests
             Pump(() => Output.Contains("Reconnecting"));
             Pump(() => Output.Split('\n').Count(l => l.Contains("Sync reconciliation complete.")) == 2);
             var id = Guid.NewGuid();
-            await Peer.SendObjectAddedAsync(new RhinoObjectData { ObjectId = id.ToString(), ObjectType = "Point", GeometryJson = ObjectSyncTests.Json(new Rhino.Geometry.Point(), new Rhino.Geometry.Point3d(1, 1, 1)) });
+            await Peer.SendObjectAddedAsync(ObjectSyncTests.PointData(id.ToString(), 1));
             Pump(() => Doc.Objects.FindId(id) != null);
 
             // Every retry fails once the way to the server is gone: about 47 s of waiting.
