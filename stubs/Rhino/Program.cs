@@ -54,6 +54,8 @@ namespace RhinoHost
 
             Application.Run(window);
             idle.Stop();
+            // As Rhino does on exit: the document closes first, then the plug-ins shut down.
+            RhinoDoc.ActiveDoc?.Close();
             plugIn.Shutdown();
             return 0;
         }
