@@ -142,6 +142,26 @@ namespace CollabPrototype.Tests
             return Doc.Objects.LastOrDefault()?.Id ?? Guid.Empty;
         }
 
+        /// <summary>
+        /// Shows a window. Its async handlers then resume where Pump runs them: Mono's own Windows Forms
+        /// context would send them to the first thread that ever made a window, which xunit may not use again.
+        /// </summary>
+        protected T Show<T>(T window) where T : Form
+        {
+            var context = new PumpedContext(_ui);
+            SynchronizationContext.SetSynchronizationContext(context);
+            window.Show();
+            SynchronizationContext.SetSynchronizationContext(context);
+            return window;
+        }
+
+        sealed class PumpedContext : SynchronizationContext
+        {
+            readonly BlockingCollection<Action> _queue;
+            public PumpedContext(BlockingCollection<Action> queue) { _queue = queue; }
+            public override void Post(SendOrPostCallback callback, object state) => _queue.Add(() => callback(state));
+        }
+
         /// <summary>Plays the UI thread until the condition holds; fails after 15 s.</summary>
         protected void Pump(Func<bool> done, int seconds = 15)
         {
