@@ -143,7 +143,7 @@ namespace CollabPrototype.Tests
             moved.Transform(xform);
             Doc.Objects.Replace(id, moved);
             Doc.Objects.Add(new Rhino.Geometry.Point(new Point3d(5, 5, 5)), null);
-            Command.RaiseEndCommand("MoveWithCopy", Result.Success);
+            Command.RaiseEndCommand();
 
             Next<RhinoObjectData>("ObjectAdded");
             NothingMore();

@@ -47,7 +47,7 @@ namespace RhinoHost
                 RhinoApp.WriteLine($"{name}: {ex.Message}");
                 result = Result.Failure;
             }
-            Command.RaiseEndCommand(name, result);
+            Command.RaiseEndCommand();
             RhinoDoc.ActiveDoc?.Views.Redraw();
             return result == Result.Success;
         }

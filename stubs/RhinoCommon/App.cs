@@ -44,12 +44,7 @@ namespace Rhino.Commands
 
     public enum RunMode { Interactive, Scripted }
 
-    public class CommandEventArgs : EventArgs
-    {
-        public CommandEventArgs(string englishName, Result result) { CommandEnglishName = englishName; CommandResult = result; }
-        public string CommandEnglishName { get; }
-        public Result CommandResult { get; }
-    }
+    public class CommandEventArgs : EventArgs { }
 
     public abstract class Command
     {
@@ -62,7 +57,7 @@ namespace Rhino.Commands
         public Result Execute(RhinoDoc doc) => RunCommand(doc, RunMode.Interactive);
 
         /// <summary>Host hook: raised after every command, the host's own included.</summary>
-        public static void RaiseEndCommand(string englishName, Result result) => EndCommand?.Invoke(null, new CommandEventArgs(englishName, result));
+        public static void RaiseEndCommand() => EndCommand?.Invoke(null, new CommandEventArgs());
     }
 }
 

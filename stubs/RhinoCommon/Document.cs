@@ -102,7 +102,7 @@ namespace Rhino
         internal static void RaiseReplace(RhinoReplaceObjectEventArgs e) => ReplaceRhinoObject?.Invoke(null, e);
         internal static void Raise(RhinoModifyObjectAttributesEventArgs e) => ModifyObjectAttributes?.Invoke(null, e);
         internal static void RaiseSelect(RhinoObject obj, bool selected) =>
-            (selected ? SelectObjects : DeselectObjects)?.Invoke(null, new RhinoObjectSelectionEventArgs { Document = obj.Document, RhinoObjects = new[] { obj }, Selected = selected });
+            (selected ? SelectObjects : DeselectObjects)?.Invoke(null, new RhinoObjectSelectionEventArgs { Document = obj.Document, RhinoObjects = new[] { obj } });
         internal static void Raise(RhinoDeselectAllObjectsEventArgs e) => DeselectAllObjects?.Invoke(null, e);
     }
 }
@@ -184,7 +184,6 @@ namespace Rhino.DocObjects
     public class RhinoReplaceObjectEventArgs : EventArgs
     {
         public Guid ObjectId { get; internal set; }
-        public RhinoObject OldRhinoObject { get; internal set; }
         public RhinoObject NewRhinoObject { get; internal set; }
     }
 
@@ -213,13 +212,11 @@ namespace Rhino.DocObjects
     {
         public RhinoDoc Document { get; internal set; }
         public RhinoObject[] RhinoObjects { get; internal set; }
-        public bool Selected { get; internal set; }
     }
 
     public class RhinoDeselectAllObjectsEventArgs : EventArgs
     {
         public RhinoDoc Document { get; internal set; }
-        public int ObjectCount { get; internal set; }
     }
 }
 
@@ -273,7 +270,7 @@ namespace Rhino.DocObjects.Tables
             replacement.SetSelected(old.IsSelected(false) > 0);
             _objects[_objects.IndexOf(old)] = replacement;
             _doc.Modified = true;
-            RhinoDoc.RaiseReplace(new RhinoReplaceObjectEventArgs { ObjectId = objectId, OldRhinoObject = old, NewRhinoObject = replacement });
+            RhinoDoc.RaiseReplace(new RhinoReplaceObjectEventArgs { ObjectId = objectId, NewRhinoObject = replacement });
             RhinoDoc.RaiseDelete(old);
             RhinoDoc.RaiseAdd(replacement);
             return true;
@@ -296,7 +293,7 @@ namespace Rhino.DocObjects.Tables
         {
             var selected = _objects.Where(o => o.IsSelected(false) > 0).ToList();
             foreach (var obj in selected) obj.SetSelected(false);
-            RhinoDoc.Raise(new RhinoDeselectAllObjectsEventArgs { Document = _doc, ObjectCount = selected.Count });
+            RhinoDoc.Raise(new RhinoDeselectAllObjectsEventArgs { Document = _doc });
             return selected.Count;
         }
 
@@ -305,13 +302,12 @@ namespace Rhino.DocObjects.Tables
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
 
-    public enum LayerTableEventType { Added, Deleted, Undeleted, Modified, Sorted, Current }
+    public enum LayerTableEventType { Added, Deleted, Undeleted, Modified }
 
     public class LayerTableEventArgs : EventArgs
     {
         public RhinoDoc Document { get; internal set; }
         public LayerTableEventType EventType { get; internal set; }
-        public int LayerIndex { get; internal set; }
         public Layer OldState { get; internal set; }
         public Layer NewState { get; internal set; }
     }
@@ -347,7 +343,7 @@ namespace Rhino.DocObjects.Tables
             added.Index = _layers.Count;
             _layers.Add(added);
             _doc.Modified = true;
-            RhinoDoc.Raise(new LayerTableEventArgs { Document = _doc, EventType = LayerTableEventType.Added, LayerIndex = added.Index, NewState = added.Duplicate() });
+            RhinoDoc.Raise(new LayerTableEventArgs { Document = _doc, EventType = LayerTableEventType.Added, NewState = added.Duplicate() });
             return added.Index;
         }
 
@@ -360,7 +356,7 @@ namespace Rhino.DocObjects.Tables
             updated.Index = layerIndex;
             _layers[layerIndex] = updated;
             _doc.Modified = true;
-            RhinoDoc.Raise(new LayerTableEventArgs { Document = _doc, EventType = LayerTableEventType.Modified, LayerIndex = layerIndex, OldState = old, NewState = updated.Duplicate() });
+            RhinoDoc.Raise(new LayerTableEventArgs { Document = _doc, EventType = LayerTableEventType.Modified, OldState = old, NewState = updated.Duplicate() });
             return true;
         }
 
@@ -370,7 +366,7 @@ namespace Rhino.DocObjects.Tables
             if (old == null || old.IsDeleted) return false;
             _layers[layerIndex].IsDeleted = true;
             _doc.Modified = true;
-            RhinoDoc.Raise(new LayerTableEventArgs { Document = _doc, EventType = LayerTableEventType.Deleted, LayerIndex = layerIndex, OldState = old });
+            RhinoDoc.Raise(new LayerTableEventArgs { Document = _doc, EventType = LayerTableEventType.Deleted, OldState = old });
             return true;
         }
 
