@@ -64,7 +64,7 @@ namespace CollabPrototype
                 var target = new Point3d(cam.TargetX, cam.TargetY, cam.TargetZ);
 
                 // Camera direction vector
-                var dir = Vector3d.Subtract(target, pos);
+                var dir = target - pos;
 
                 // 1. Draw camera position marker
                 e.Display.DrawPoint(pos, PointStyle.RoundActivePoint, 8, color);

@@ -115,7 +115,7 @@ namespace RhinoHost
                 case "move":
                 case "copy":
                 {
-                    var xform = Transform.Translation(Vector3d.Subtract(ParsePoint(args[1]), new Point3d(0, 0, 0)));
+                    var xform = Transform.Translation(ParsePoint(args[1]) - new Point3d(0, 0, 0));
                     bool copy = name.ToLowerInvariant() == "copy";
                     RhinoDoc.RaiseBeforeTransformObjects(new RhinoTransformObjectsEventArgs(xform, new[] { obj }, copy));
                     var moved = obj.Geometry.Duplicate();

@@ -16,9 +16,10 @@ namespace Rhino.Geometry
         public double X { get; set; }
         public double Y { get; set; }
         public double Z { get; set; }
-        public double DistanceTo(Point3d other) => Vector3d.Subtract(this, other).Length;
+        public double DistanceTo(Point3d other) => (this - other).Length;
         public static Point3d operator +(Point3d p, Vector3d v) => new Point3d(p.X + v.X, p.Y + v.Y, p.Z + v.Z);
         public static Point3d operator -(Point3d p, Vector3d v) => new Point3d(p.X - v.X, p.Y - v.Y, p.Z - v.Z);
+        public static Vector3d operator -(Point3d a, Point3d b) => new Vector3d(a.X - b.X, a.Y - b.Y, a.Z - b.Z);
         public override string ToString() => string.Format(CultureInfo.InvariantCulture, "{0},{1},{2}", X, Y, Z);
     }
 
@@ -31,7 +32,6 @@ namespace Rhino.Geometry
         public double Length => Math.Sqrt(X * X + Y * Y + Z * Z);
         public static Vector3d XAxis => new Vector3d(1, 0, 0);
         public static Vector3d ZAxis => new Vector3d(0, 0, 1);
-        public static Vector3d Subtract(Point3d a, Point3d b) => new Vector3d(a.X - b.X, a.Y - b.Y, a.Z - b.Z);
         public static Vector3d CrossProduct(Vector3d a, Vector3d b) =>
             new Vector3d(a.Y * b.Z - a.Z * b.Y, a.Z * b.X - a.X * b.Z, a.X * b.Y - a.Y * b.X);
         public static Vector3d operator *(Vector3d v, double t) => new Vector3d(v.X * t, v.Y * t, v.Z * t);
