@@ -730,7 +730,8 @@ namespace CollabPrototype
         }
 
         /// <summary>
-        /// The parent is sent as a name rather than an id, because layer ids differ between peers.
+        /// The parent is sent as its full path rather than an id, because layer ids differ between
+        /// peers.
         /// </summary>
         private LayerData BuildLayerData(Layer layer, string oldName = null)
         {
@@ -742,7 +743,7 @@ namespace CollabPrototype
                 {
                     if (candidate.Id == layer.ParentLayerId)
                     {
-                        parentName = candidate.Name;
+                        parentName = candidate.FullPath;
                         break;
                     }
                 }
@@ -758,6 +759,14 @@ namespace CollabPrototype
                 Locked = layer.IsLocked,
                 ParentLayerName = parentName
             };
+        }
+
+        /// <summary>
+        /// A peer's layer is found by its full path: the parent's full path, then the given name.
+        /// </summary>
+        private static string LayerPath(LayerData data, string name)
+        {
+            return data.ParentLayerName != null ? data.ParentLayerName + "::" + name : name;
         }
 
         private void OnLayerTableEvent(object sender, LayerTableEventArgs e)
@@ -830,7 +839,7 @@ namespace CollabPrototype
                 if (doc == null) return;
                 // A layer that already exists by full path is not added again, so duplicate
                 // messages do nothing.
-                if (doc.Layers.FindByFullPath(data.LayerName, -1) >= 0) return;
+                if (doc.Layers.FindByFullPath(LayerPath(data, data.LayerName), -1) >= 0) return;
 
                 _receiving = true;
                 try
@@ -870,10 +879,13 @@ namespace CollabPrototype
             {
                 var doc = RhinoDoc.ActiveDoc;
                 if (doc == null) return;
-                int index = doc.Layers.FindByFullPath(data.LayerName, -1);
+                int index = doc.Layers.FindByFullPath(LayerPath(data, data.LayerName), -1);
                 // A renamed layer is found by its old name when the new one is not present yet.
                 if (index < 0 && data.OldLayerName != null)
-                    index = doc.Layers.FindByFullPath(data.OldLayerName, -1);
+                    index = doc.Layers.FindByFullPath(LayerPath(data, data.OldLayerName), -1);
+                // A top-level layer that was moved under a parent is still found by its name.
+                if (index < 0)
+                    index = doc.Layers.FindByFullPath(data.LayerName, -1);
                 if (index < 0) return;
 
                 _receiving = true;
@@ -920,7 +932,7 @@ namespace CollabPrototype
             {
                 var doc = RhinoDoc.ActiveDoc;
                 if (doc == null) return;
-                int index = doc.Layers.FindByFullPath(data.LayerName, -1);
+                int index = doc.Layers.FindByFullPath(LayerPath(data, data.LayerName), -1);
                 if (index < 0) return;
 
                 _receiving = true;
@@ -1047,7 +1059,7 @@ namespace CollabPrototype
             // The geometry is copied on the UI thread, because it is serialized on a worker thread
             // after the event returns.
             var geometry = e.TheObject.Geometry.Duplicate();
-            string layerName = e.TheObject.Document?.Layers[e.TheObject.Attributes.LayerIndex]?.Name;
+            string layerName = e.TheObject.Document?.Layers[e.TheObject.Attributes.LayerIndex]?.FullPath;
             string remoteId = localId.ToString();
             _localToRemote[localId] = remoteId;
             _remoteToLocal[remoteId] = localId;
@@ -1096,7 +1108,7 @@ namespace CollabPrototype
             var localId = e.ObjectId;
             string objectType = e.TheObject.ObjectType.ToString();
             var geometry = e.TheObject.Geometry.Duplicate();
-            string layerName = e.TheObject.Document?.Layers[e.TheObject.Attributes.LayerIndex]?.Name;
+            string layerName = e.TheObject.Document?.Layers[e.TheObject.Attributes.LayerIndex]?.FullPath;
             string remoteId = localId.ToString();
             _localToRemote[localId] = remoteId;
             _remoteToLocal[remoteId] = localId;
@@ -1154,7 +1166,7 @@ namespace CollabPrototype
 
             string objectType = e.NewRhinoObject.ObjectType.ToString();
             var geometry = e.NewRhinoObject.Geometry.Duplicate();
-            string layerName = e.NewRhinoObject.Document?.Layers[e.NewRhinoObject.Attributes.LayerIndex]?.Name;
+            string layerName = e.NewRhinoObject.Document?.Layers[e.NewRhinoObject.Attributes.LayerIndex]?.FullPath;
             string capturedRemoteId = remoteId;
 
             Task.Run(async () =>
@@ -1184,7 +1196,7 @@ namespace CollabPrototype
 
             string objectType = e.RhinoObject.ObjectType.ToString();
             var geometry = e.RhinoObject.Geometry.Duplicate();
-            string layerName = e.Document?.Layers[e.NewAttributes.LayerIndex]?.Name;
+            string layerName = e.Document?.Layers[e.NewAttributes.LayerIndex]?.FullPath;
 
             Task.Run(async () =>
             {

@@ -49,6 +49,34 @@ namespace CollabPrototype.Tests
             NothingMore();
         }
 
+        [Fact]
+        public async Task NestedLayersAndTheirObjectsGoByFullPath()
+        {
+            await JoinAsync();
+            await JoinPeerAsync(Peer);
+            int Find(string path) => Doc.Layers.FindByFullPath(path, -1);
+
+            Run("Layer Walls");
+            Next<LayerData>("LayerAdded");
+            Run("Layer Walls::Doors");
+            Next<LayerData>("LayerAdded");
+            Run("Layer Walls::Doors::Frames");
+            var frames = Next<LayerData>("LayerAdded");
+            Assert.Equal(("Frames", "Walls::Doors"), (frames.LayerName, frames.ParentLayerName));
+            var id = Run("Point 1,1,1");
+            Next<RhinoObjectData>("ObjectAdded");
+            Run($"ChangeLayer {id} Walls::Doors::Frames");
+            Assert.Equal("Walls::Doors::Frames", Next<RhinoObjectData>("ObjectModified").LayerName);
+
+            await Peer.SendLayerModifiedAsync(new LayerData { LayerName = "Frames", ParentLayerName = "Walls::Doors", Visible = false });
+            Pump(() => !Doc.Layers[Find("Walls::Doors::Frames")].IsVisible);
+            await Peer.SendLayerModifiedAsync(new LayerData { LayerName = "Entrances", OldLayerName = "Doors", ParentLayerName = "Walls", Visible = true });
+            Pump(() => Find("Walls::Entrances::Frames") > 0);
+            await Peer.SendLayerDeletedAsync(new LayerData { LayerName = "Frames", ParentLayerName = "Walls::Entrances" });
+            Pump(() => Find("Walls::Entrances::Frames") < 0);
+            NothingMore();
+        }
+
         /// <summary>Layouts raise no events: the plug-in polls them on idle, at most every 500 ms.</summary>
         static void Idle()
         {

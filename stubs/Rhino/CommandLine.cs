@@ -79,7 +79,19 @@ namespace RhinoHost
                     RhinoDoc.Create();
                     return Result.Success;
                 case "exit": Application.Exit(); return Result.Success;
-                case "layer": return doc.Layers.Add(new Layer { Name = args[0] }) >= 0 ? Result.Success : Fail($"Layer {args[0]} exists.");
+                case "layer":
+                {
+                    // A full path such as Walls::Doors makes a child of an existing layer.
+                    int split = args[0].LastIndexOf("::", StringComparison.Ordinal);
+                    var layer = new Layer { Name = split < 0 ? args[0] : args[0].Substring(split + 2) };
+                    if (split >= 0)
+                    {
+                        int parent = doc.Layers.FindByFullPath(args[0].Substring(0, split), -1);
+                        if (parent < 0) return Fail($"Unknown layer: {args[0].Substring(0, split)}");
+                        layer.ParentLayerId = doc.Layers[parent].Id;
+                    }
+                    return doc.Layers.Add(layer) >= 0 ? Result.Success : Fail($"Layer {args[0]} exists.");
+                }
                 case "layerrename": return EditLayer(doc, args[0], layer => layer.Name = args[1]);
                 case "layerhide": return EditLayer(doc, args[0], layer => layer.IsVisible = false);
                 case "layerdelete":
@@ -154,10 +166,10 @@ namespace RhinoHost
         static void List(RhinoDoc doc)
         {
             foreach (var obj in doc.Objects)
-                RhinoApp.WriteLine($"Object {obj.Id} {obj.ObjectType} layer={doc.Layers[obj.Attributes.LayerIndex]?.Name} points={string.Join(" ", obj.Geometry.Points)}"
+                RhinoApp.WriteLine($"Object {obj.Id} {obj.ObjectType} layer={doc.Layers[obj.Attributes.LayerIndex]?.FullPath} points={string.Join(" ", obj.Geometry.Points)}"
                     + (obj.IsSelected(false) > 0 ? " selected" : ""));
             foreach (var layer in doc.Layers)
-                RhinoApp.WriteLine($"Layer {layer.Name} visible={layer.IsVisible} locked={layer.IsLocked}");
+                RhinoApp.WriteLine($"Layer {layer.FullPath} visible={layer.IsVisible} locked={layer.IsLocked}");
             foreach (var page in doc.Views.GetPageViews())
                 RhinoApp.WriteLine($"Layout {page.PageName} {Text(page.PageWidth)}x{Text(page.PageHeight)}");
         }

@@ -170,6 +170,9 @@ namespace Rhino.DocObjects
         public bool IsLocked { get; set; }
         public Guid ParentLayerId { get; set; }
         public int Index { get; internal set; } = -1;
+        /// <summary>The names from the top level down, joined by "::", for a layer of a document.</summary>
+        public string FullPath => Table?.FullPath(this) ?? Name;
+        internal LayerTable Table { get; set; }
         internal bool IsDeleted { get; set; }
         internal Layer Duplicate() => (Layer)MemberwiseClone();
     }
@@ -323,7 +326,7 @@ namespace Rhino.DocObjects.Tables
         /// <summary>A copy of the layer; change it and hand it to Modify.</summary>
         public Layer this[int index] => index >= 0 && index < _layers.Count ? _layers[index].Duplicate() : null;
 
-        string FullPath(Layer layer)
+        internal string FullPath(Layer layer)
         {
             var parent = layer.ParentLayerId == Guid.Empty ? null : _layers.FirstOrDefault(l => l.Id == layer.ParentLayerId);
             return parent == null ? layer.Name : FullPath(parent) + "::" + layer.Name;
@@ -341,6 +344,7 @@ namespace Rhino.DocObjects.Tables
             if (string.IsNullOrEmpty(layer.Name) || this.Any(l => l.Name == layer.Name && l.ParentLayerId == layer.ParentLayerId)) return -1;
             var added = layer.Duplicate();
             added.Index = _layers.Count;
+            added.Table = this;
             _layers.Add(added);
             _doc.Modified = true;
             RhinoDoc.Raise(new LayerTableEventArgs { Document = _doc, EventType = LayerTableEventType.Added, NewState = added.Duplicate() });
@@ -354,6 +358,7 @@ namespace Rhino.DocObjects.Tables
             var updated = newSettings.Duplicate();
             updated.Id = old.Id;
             updated.Index = layerIndex;
+            updated.Table = this;
             _layers[layerIndex] = updated;
             _doc.Modified = true;
             RhinoDoc.Raise(new LayerTableEventArgs { Document = _doc, EventType = LayerTableEventType.Modified, OldState = old, NewState = updated.Duplicate() });
