@@ -835,7 +835,7 @@ namespace CollabPrototype
         {
             RhinoApp.InvokeOnUiThread(new Action(() =>
             {
-                var doc = RhinoDoc.ActiveDoc;
+                var doc = GetConnectedDoc();
                 if (doc == null) return;
                 // A layer that already exists by full path is not added again, so duplicate
                 // messages do nothing.
@@ -877,7 +877,7 @@ namespace CollabPrototype
         {
             RhinoApp.InvokeOnUiThread(new Action(() =>
             {
-                var doc = RhinoDoc.ActiveDoc;
+                var doc = GetConnectedDoc();
                 if (doc == null) return;
                 int index = doc.Layers.FindByFullPath(LayerPath(data, data.LayerName), -1);
                 // A renamed layer is found by its old name when the new one is not present yet.
@@ -930,7 +930,7 @@ namespace CollabPrototype
         {
             RhinoApp.InvokeOnUiThread(new Action(() =>
             {
-                var doc = RhinoDoc.ActiveDoc;
+                var doc = GetConnectedDoc();
                 if (doc == null) return;
                 int index = doc.Layers.FindByFullPath(LayerPath(data, data.LayerName), -1);
                 if (index < 0) return;
@@ -1224,7 +1224,7 @@ namespace CollabPrototype
             {
                 RhinoApp.InvokeOnUiThread(new Action(() =>
                 {
-                    if (RhinoDoc.ActiveDoc?.Objects.FindId(existingLocalId) != null) return;
+                    if (GetConnectedDoc()?.Objects.FindId(existingLocalId) != null) return;
                     _remoteToLocal.TryRemove(data.ObjectId, out _);
                     _localToRemote.TryRemove(existingLocalId, out _);
                     ApplyRemoteAdd(data);
@@ -1244,7 +1244,7 @@ namespace CollabPrototype
 
             RhinoApp.InvokeOnUiThread(new Action(() =>
             {
-                var doc = RhinoDoc.ActiveDoc;
+                var doc = GetConnectedDoc();
                 if (doc == null) return;
 
                 var attributes = new ObjectAttributes();
@@ -1286,7 +1286,7 @@ namespace CollabPrototype
             _lockConduit.LockedObjects.TryRemove(objectId, out _);
             RhinoApp.InvokeOnUiThread(new Action(() =>
             {
-                var doc = RhinoDoc.ActiveDoc;
+                var doc = GetConnectedDoc();
                 if (doc == null) return;
                 if (!_remoteToLocal.TryGetValue(objectId, out var localId) && !Guid.TryParse(objectId, out localId)) return;
                 var obj = doc.Objects.FindId(localId);
@@ -1320,7 +1320,7 @@ namespace CollabPrototype
         /// </summary>
         private void ApplyRemoteModify(RhinoObjectData data, GeometryBase geometry)
         {
-            var doc = RhinoDoc.ActiveDoc;
+            var doc = GetConnectedDoc();
             if (doc == null) return;
 
             var localId = Guid.Empty;

@@ -96,6 +96,26 @@ namespace CollabPrototype.Tests
         }
 
         [Fact]
+        public async Task PeerEditsGoToTheConnectedDocumentWhileAnotherIsActive()
+        {
+            await JoinAsync();
+            await JoinPeerAsync(Peer);
+            var connected = Doc;
+            RhinoDoc.Create();
+            var id = Guid.NewGuid();
+
+            await Peer.SendObjectAddedAsync(PointData(id.ToString(), 1));
+            Pump(() => connected.Objects.FindId(id) != null);
+            await Peer.SendObjectModifiedAsync(PointData(id.ToString(), 4));
+            Pump(() => connected.Objects.FindId(id).Geometry.Points[0].X == 4);
+            await Peer.SendLayerAddedAsync(new LayerData { LayerName = "Roof" });
+            Pump(() => connected.Layers.FindByFullPath("Roof", -1) > 0);
+            Assert.True(await Peer.SendObjectDeletedAsync(id.ToString()));
+            Pump(() => !connected.Objects.Any());
+            Assert.Equal((0, -1), (Doc.Objects.Count(), Doc.Layers.FindByFullPath("Roof", -1)));
+        }
+
+        [Fact]
         public async Task PeerObjectOnANewLayerCreatesTheLayer()
         {
             await JoinAsync();
