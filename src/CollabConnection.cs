@@ -437,9 +437,8 @@ namespace CollabPrototype
             MyIdentity = null;
             CurrentProjectId = null;
             CurrentProjectName = null;
-            // Cleared without the OnlineUsers lock, which a late hub callback may still be
-            // holding.
-            OnlineUsers.Clear();
+            // Cleared under the OnlineUsers lock, as a late hub callback may still change the list.
+            lock (OnlineUsers) { OnlineUsers.Clear(); }
             ConnectionState = "Disconnected";
 
             if (conn != null)
