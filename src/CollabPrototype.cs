@@ -39,6 +39,8 @@ namespace CollabPrototype
                     // this count is written twice more below, once in the directory entry and once
                     // in the bitmap header.
                     int pixelBytes = size * size * 4; // BGRA
+                    // The AND mask has one bit a pixel, in rows of 32 bits: 32 * 32 / 8 = 128 bytes.
+                    int maskBytes = size * size / 8;
 
                     // ICO file header
                     var writer = new System.IO.BinaryWriter(ms);
@@ -53,10 +55,9 @@ namespace CollabPrototype
                     writer.Write((byte)0);         // reserved
                     writer.Write((ushort)1);       // planes
                     writer.Write((ushort)32);      // bit count
-                    // The size is the 40-byte header plus 4096 pixel bytes, which gives 4136. No
-                    // AND mask is written after the pixels, so the entry size is exactly what the
-                    // stream holds.
-                    writer.Write(40 + pixelBytes); // bytes of image data
+                    // The size is the 40-byte header, 4096 pixel bytes and the 128-byte AND mask
+                    // written after the pixels, which gives 4264: exactly what the stream holds.
+                    writer.Write(40 + pixelBytes + maskBytes); // bytes of image data
                     // The pixel header starts right after the 6-byte ICONDIR and the single
                     // 16-byte entry. A second image entry would move this offset by 16.
                     writer.Write(22);              // offset to image data (6 + 16)
@@ -111,6 +112,8 @@ namespace CollabPrototype
                             }
                         }
                     }
+                    // An all-clear AND mask: the alpha channel alone decides what shows.
+                    writer.Write(new byte[maskBytes]);
 
                     writer.Flush();
                     // The stream is rewound so the Icon constructor reads from the ICONDIR and not
