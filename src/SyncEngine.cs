@@ -723,7 +723,10 @@ namespace CollabPrototype
                         try { File.Delete(pathToUpload); } catch { }
                     }
                 }
-                catch { }
+                catch (Exception ex)
+                {
+                    RhinoApp.WriteLine($"[CollabPrototype] Upload failed: {ex.Message}. Local copy is at: {pathToUpload}");
+                }
                 try { await Connection.DisconnectAsync(); } catch { }
                 _disconnecting = false;
             });
