@@ -319,18 +319,16 @@ namespace CollabPrototype
             if (!Connection.IsConnected || _receiving) return;
             if (!IsConnectedDocument(e.Document)) return;
             if (_suppressLocks) return;
-            foreach (var rhUndoObject in e.RhinoObjects)
+            foreach (var obj in e.RhinoObjects)
             {
-                var remoteId = GetRemoteId(rhUndoObject.Id);
+                var remoteId = GetRemoteId(obj.Id);
                 if (_remoteLocks.TryGetValue(remoteId, out var lockInfo))
                 {
-                    var obj = rhUndoObject;
-                    var info = lockInfo;
                     RhinoApp.InvokeOnUiThread(new Action(() =>
                     {
                         obj.Select(false);
                         RhinoDoc.ActiveDoc?.Views.Redraw();
-                        RhinoApp.WriteLine($"[CollabPrototype] {info.UserColor} Object locked by {info.Username}");
+                        RhinoApp.WriteLine($"[CollabPrototype] {lockInfo.UserColor} Object locked by {lockInfo.Username}");
                     }));
                 }
                 else if (_myLocks.TryAdd(remoteId, 0))
