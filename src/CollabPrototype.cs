@@ -381,8 +381,7 @@ namespace CollabPrototype
                     // The label sits above the top of the box by 10% of its height. For example, a
                     // box with Z from 0 to 50 puts the dot at Z = 55.
                     center.Z = bbox.Max.Z + (bbox.Max.Z - bbox.Min.Z) * 0.1;
-                    var labelColor = drawColor;
-                    e.Display.DrawDot(center, " " + lockInfo.Username + " ", labelColor, Color.White);
+                    e.Display.DrawDot(center, " " + lockInfo.Username + " ", drawColor, Color.White);
                 }
             }
         }

@@ -637,8 +637,6 @@ namespace CollabPrototype
 
                 try { await Connection.DisconnectAsync(); } catch { }
 
-                string finalPath = pathToUpload;
-                bool finalSucceeded = uploadSucceeded;
                 RhinoApp.InvokeOnUiThread(new Action(() =>
                 {
                     try
@@ -658,9 +656,9 @@ namespace CollabPrototype
                         {
                             RhinoApp.WriteLine($"[CollabPrototype] Close error: {ex.Message}");
                         }
-                        if (finalSucceeded && finalPath != null)
+                        if (uploadSucceeded && pathToUpload != null)
                         {
-                            try { File.Delete(finalPath); } catch { }
+                            try { File.Delete(pathToUpload); } catch { }
                         }
                     }
                     finally
@@ -710,20 +708,19 @@ namespace CollabPrototype
             // Cleared at once so that events fired while the document tears down are ignored.
             _connectedDocSerialNumber = 0;
 
-            string pathToUpload = savedPath;
             Task.Run(async () =>
             {
                 try
                 {
-                    if (pathToUpload != null && File.Exists(pathToUpload))
+                    if (savedPath != null && File.Exists(savedPath))
                     {
-                        await Connection.SaveProjectFileAsync(pathToUpload);
-                        try { File.Delete(pathToUpload); } catch { }
+                        await Connection.SaveProjectFileAsync(savedPath);
+                        try { File.Delete(savedPath); } catch { }
                     }
                 }
                 catch (Exception ex)
                 {
-                    RhinoApp.WriteLine($"[CollabPrototype] Upload failed: {ex.Message}. Local copy is at: {pathToUpload}");
+                    RhinoApp.WriteLine($"[CollabPrototype] Upload failed: {ex.Message}. Local copy is at: {savedPath}");
                 }
                 try { await Connection.DisconnectAsync(); } catch { }
                 _disconnecting = false;
@@ -1168,7 +1165,6 @@ namespace CollabPrototype
             string objectType = e.NewRhinoObject.ObjectType.ToString();
             var geometry = e.NewRhinoObject.Geometry.Duplicate();
             string layerName = e.NewRhinoObject.Document?.Layers[e.NewRhinoObject.Attributes.LayerIndex]?.FullPath;
-            string capturedRemoteId = remoteId;
 
             Task.Run(async () =>
             {
@@ -1176,7 +1172,7 @@ namespace CollabPrototype
                 if (string.IsNullOrEmpty(json)) return;
                 var data = new RhinoObjectData
                 {
-                    ObjectId = capturedRemoteId,
+                    ObjectId = remoteId,
                     ObjectType = objectType,
                     GeometryJson = json,
                     LayerName = layerName
