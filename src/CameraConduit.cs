@@ -48,7 +48,7 @@ namespace CollabPrototype
             return DrawColors[0];
         }
 
-        protected override void PostDrawObjects(Rhino.Display.DrawEventArgs e)
+        protected override void PostDrawObjects(DrawEventArgs e)
         {
             // Cameras are drawn only in perspective viewports; parallel views such as Top or Front
             // skip the whole overlay.

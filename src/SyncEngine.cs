@@ -53,7 +53,7 @@ namespace CollabPrototype
         /// sent as one matrix when the command ends instead of as one geometry replace per object.
         /// </summary>
         private Transform? _pendingTransform;
-        private System.Collections.Generic.HashSet<Guid> _pendingTransformIds;
+        private HashSet<Guid> _pendingTransformIds;
         /// <summary>
         /// Set when a command adds a new object. A move with copies must not also go out as a
         /// transform of the originals, so the pending transform is dropped for that command.
@@ -83,7 +83,7 @@ namespace CollabPrototype
         /// Last layout state sent to or received from peers. The idle poll compares against it to
         /// find layout adds, deletes and size changes.
         /// </summary>
-        private readonly System.Collections.Generic.Dictionary<string, LayoutData> _lastLayoutSnapshot = new System.Collections.Generic.Dictionary<string, LayoutData>();
+        private readonly Dictionary<string, LayoutData> _lastLayoutSnapshot = new Dictionary<string, LayoutData>();
         private DateTime _lastLayoutPoll = DateTime.MinValue;
         /// <summary>
         /// Layouts raise no change events, so they are polled. This is the minimum gap between
@@ -208,7 +208,7 @@ namespace CollabPrototype
         {
             RhinoDoc.CloseDocument += OnCloseDocument;
 
-            Rhino.Commands.Command.EndCommand += OnCommandEnded;
+            Command.EndCommand += OnCommandEnded;
 
             RhinoDoc.LayerTableEvent += OnLayerTableEvent;
 
@@ -298,7 +298,7 @@ namespace CollabPrototype
             try { RhinoDoc.SelectObjects -= OnSelectObjects; } catch { }
             try { RhinoDoc.DeselectObjects -= OnDeselectObjects; } catch { }
             try { RhinoDoc.DeselectAllObjects -= OnDeselectAllObjects; } catch { }
-            try { Rhino.Commands.Command.EndCommand -= OnCommandEnded; } catch { }
+            try { Command.EndCommand -= OnCommandEnded; } catch { }
             try { _cameraTimer?.Dispose(); _cameraTimer = null; } catch { }
             try { Task.Run(async () => { try { await Connection.DisconnectAsync(); } catch { } }).Wait(2000); } catch { }
         }
