@@ -882,7 +882,7 @@ namespace CollabPrototype
                 if (index < 0 && data.OldLayerName != null)
                     index = doc.Layers.FindByFullPath(LayerPath(data, data.OldLayerName), -1);
                 // A top-level layer that was moved under a parent is still found by its name.
-                if (index < 0)
+                if (index < 0 && data.ParentLayerName != null)
                     index = doc.Layers.FindByFullPath(data.LayerName, -1);
                 if (index < 0) return;
 
