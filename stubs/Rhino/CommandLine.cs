@@ -86,8 +86,9 @@ namespace RhinoHost
                     var layer = new Layer { Name = split < 0 ? args[0] : args[0].Substring(split + 2) };
                     if (split >= 0)
                     {
-                        int parent = doc.Layers.FindByFullPath(args[0].Substring(0, split), -1);
-                        if (parent < 0) return Fail($"Unknown layer: {args[0].Substring(0, split)}");
+                        var parentPath = args[0].Substring(0, split);
+                        int parent = doc.Layers.FindByFullPath(parentPath, -1);
+                        if (parent < 0) return Fail($"Unknown layer: {parentPath}");
                         layer.ParentLayerId = doc.Layers[parent].Id;
                     }
                     return doc.Layers.Add(layer) >= 0 ? Result.Success : Fail($"Layer {args[0]} exists.");
